@@ -70,12 +70,14 @@ public abstract class FormTest : IDisposable {
         }
     }
 
-    // Answers every message box from now on and keeps its text.
-    protected List<string> Boxes(DialogResult answer) {
+    // Answers the message boxes from now on in turn, the last answer for every later one, and
+    // keeps their texts.
+    protected List<string> Boxes(params DialogResult[] answers) {
         var texts = new List<string>();
         OnDialog("MessageBoxForm", box => {
             texts.Add((string)box.GetType().GetField("msgbox_text", Private).GetValue(box));
-            box.DialogResult = answer;
+            box.DialogResult = answers[Math.Min(texts.Count, answers.Length) - 1];
+            return true;
         });
         return texts;
     }
@@ -86,15 +88,17 @@ public abstract class FormTest : IDisposable {
             var owner = dialog.GetType().GetField("owner", Private).GetValue(dialog);
             ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Private).GetValue(owner)).Text = path;
             ((Button)typeof(FileDialog).GetField("openSaveButton", Private).GetValue(owner)).PerformClick();
+            return false;
         });
     }
 
-    private void OnDialog(string type, Action<Form> answer) {
+    // answer says whether to go on answering later dialogs of that type.
+    private void OnDialog(string type, Func<Form, bool> answer) {
         var seen = new HashSet<Form>();
         var timer = new Timer { Interval = 100 };
         timer.Tick += (_, __) => {
             foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == type && f.Visible && seen.Add(f)).ToArray())
-                answer(dialog);
+                if (!answer(dialog)) timer.Stop();
         };
         timer.Start();
         answerers.Add(timer);
