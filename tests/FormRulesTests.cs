@@ -124,16 +124,12 @@ public class FormRulesTests : FormTest {
         var server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
         Environment.SetEnvironmentVariable("RELEASES_URL", "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/");
-        try {
-            Open();
-            Until(() => server.Pending());
-            server.AcceptTcpClient().Close();
-            Until(() => !Field<bool>("updating"));
-            Assert.Null(Field<string>("notice"));
-            Assert.Null(Field<string>("pending"));
-        } finally {
-            server.Stop();
-            Environment.SetEnvironmentVariable("RELEASES_URL", null);
-        }
+        Open();
+        Until(() => server.Pending());
+        server.AcceptTcpClient().Close();
+        Until(() => !Field<bool>("updating"));
+        Assert.Null(Field<string>("notice"));
+        Assert.Null(Field<string>("pending"));
+        server.Stop();
     }
 }

@@ -22,12 +22,15 @@ public abstract class FormTest : IDisposable {
             if (Directory.Exists(Path.Combine(Game.Root, folder))) Directory.Delete(Path.Combine(Game.Root, folder), true);
         foreach (var file in new[] { "Game.exe", "VoiceEditor.exe", "JukeboxEditor.exe", "version.txt" })
             File.Delete(Path.Combine(Game.Root, file));
+        Environment.SetEnvironmentVariable("RELEASES_URL", null);
     }
 
     public void Dispose() {
         foreach (var timer in answerers) timer.Dispose();
         if (form == null || form.IsDisposed) return;
-        // A build left running would write into the next test's installation.
+        // A build left running would write into the next test's installation, and the form's
+        // timers outlive it: its build timer would report the killed build.
+        foreach (var timer in new[] { "timer", "padTimer", "animTimer" }) Field<Timer>(timer).Stop();
         var build = Field<Process>("build");
         if (build != null && !build.HasExited) build.Kill();
         form.Dispose();
@@ -36,7 +39,8 @@ public abstract class FormTest : IDisposable {
     internal void Open(string disc = null) {
         form = new LauncherForm(disc);
         form.Show();
-        Application.DoEvents();
+        // The hit boxes for clicks are laid out as the form paints.
+        form.Refresh();
     }
 
     protected T Field<T>(string name) {
@@ -68,6 +72,11 @@ public abstract class FormTest : IDisposable {
             Application.DoEvents();
             System.Threading.Thread.Sleep(20);
         }
+    }
+
+    protected static void Wait(int milliseconds) {
+        var end = DateTime.Now.AddMilliseconds(milliseconds);
+        Until(() => DateTime.Now > end);
     }
 
     // Answers the message boxes from now on in turn, the last answer for every later one, and
@@ -116,5 +125,17 @@ public abstract class FormTest : IDisposable {
     protected static string StandInLog() {
         var log = Game.Private("stand-in.log");
         return File.Exists(log) ? File.ReadAllText(log) : "";
+    }
+
+    // The ids of the processes whose command line names text.
+    protected static int[] Running(string text) {
+        var ids = Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit));
+        return ids.Where(id => {
+            try {
+                return File.ReadAllText(Path.Combine("/proc", id, "cmdline")).Contains(text);
+            } catch (Exception) {
+                return false;
+            }
+        }).Select(int.Parse).ToArray();
     }
 }

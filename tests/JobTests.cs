@@ -128,13 +128,15 @@ public class JobTests : FormTest {
         var disc2 = Iso("disc2", Disc2);
         Open(disc2);
         // The build and the step it runs.
-        Until(() => Running(disc2) == 2);
+        Until(() => Running(disc2).Length == 2);
         form.Close();
         Assert.Equal(new[] { "Stop the build?" }, boxes);
         Assert.False(form.IsDisposed);
         form.Close();
         Assert.True(form.IsDisposed);
-        Until(() => Running(disc2) == 0, 5);
+        // The step's child would sleep on for most of half a second had only the build ended.
+        Wait(200);
+        Assert.Empty(Running(disc2));
         Assert.True(File.Exists(Game.Private("settings.json")));
     }
 
@@ -150,16 +152,5 @@ public class JobTests : FormTest {
         }
         Assert.StartsWith("Install Python", Assert.Single(boxes));
         Assert.Null(Field<Process>("build"));
-    }
-
-    // Processes whose command line names text.
-    private static int Running(string text) {
-        return Directory.GetDirectories("/proc").Count(folder => {
-            try {
-                return File.ReadAllText(Path.Combine(folder, "cmdline")).Contains(text);
-            } catch (Exception) {
-                return false;
-            }
-        });
     }
 }
