@@ -20,9 +20,8 @@ internal static class Updater {
     /// "install" puts the feed's version over Game.Root and returns it. Failures throw.
     /// </summary>
     public static string Run(string verb) {
-        // RELEASES_URL points the launcher at another feed, such as a test server.
+        // RELEASES_URL, ending in a slash, points the launcher at another feed, such as a test server.
         var feed = Environment.GetEnvironmentVariable("RELEASES_URL") ?? ReleasesUrl;
-        if (!feed.EndsWith("/")) feed += "/";
         using (var web = new WebClient()) {
             var latest = web.DownloadString(feed + "latest.txt").Trim();
             if (verb == "check") return latest != File.ReadAllText(VersionFile).Trim() ? latest : null;
