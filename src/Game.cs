@@ -77,7 +77,8 @@ internal static class Game {
     public static string Python {
         get {
             var folders = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator);
-            return folders.SelectMany(f => new[] { "python.exe", "python3", "python" }.Select(n => Path.Combine(f, n))).FirstOrDefault(File.Exists);
+            // Windows allows quoted PATH entries, which Path.Combine refuses.
+            return folders.SelectMany(f => new[] { "python.exe", "python3", "python" }.Select(n => Path.Combine(f.Trim('"'), n))).FirstOrDefault(File.Exists);
         }
     }
 
