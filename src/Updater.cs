@@ -34,7 +34,7 @@ internal static class Updater {
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     if (entry.Name.Length == 0) continue;
                     // Windows refuses to overwrite the running Launcher.exe but lets it be renamed.
-                    if (string.Equals(target, running, StringComparison.OrdinalIgnoreCase) && File.Exists(target)) {
+                    if (string.Equals(target, running, StringComparison.OrdinalIgnoreCase)) {
                         File.Delete(target + ".old");
                         File.Move(target, target + ".old");
                     }
