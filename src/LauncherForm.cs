@@ -612,14 +612,14 @@ internal class LauncherForm : Form {
         }
         // The logo's right edge is 960 - 40 - 4 = 916. The "DEAD OR ALIVE" line ends 4 px inside
         // the width of the "2".
-        float right945 = W - Inset * 2 - 4;
+        float logoRight = W - Inset * 2 - 4;
         float twoW = g.MeasureString("2", bigFont).Width;
         Shadowed(g, "2", bigFont, Chrome(60, 72),
-            new RectangleF(0, 60, right945, 74), far, 3);
+            new RectangleF(0, 60, logoRight, 74), far, 3);
         Shadowed(g, "DEAD OR ALIVE", logoFont, Chrome(78, 44),
-            new RectangleF(0, 78, right945 - twoW + 4, 46), far, 3);
+            new RectangleF(0, 78, logoRight - twoW + 4, 46), far, 3);
         Shadowed(g, "ULTIMATE", ultimateFont, Chrome(124, 30),
-            new RectangleF(0, 124, right945 - 4, 30), far, 2);
+            new RectangleF(0, 124, logoRight - 4, 30), far, 2);
 
         // Page tabs and the list panel.
         var separator = new Pen(Rgb(255, 255, 255, 36));
@@ -686,10 +686,10 @@ internal class LauncherForm : Form {
 
         // Notices (builds and the like) take the info line over until another
         // choice restates the row.
-        string text2 = notice ?? (inPage ? rows[row].Info : page.Info);
+        string info = notice ?? (inPage ? rows[row].Info : page.Info);
         g.DrawLine(separator, Inset, InfoY - 10, PanelW - Inset, InfoY - 10);
         // The box is two lines tall; longer text ends in an ellipsis.
-        g.DrawString(text2, infoFont, new SolidBrush(Rgb(0xD8, 0xCA, 0xBC)),
+        g.DrawString(info, infoFont, new SolidBrush(Rgb(0xD8, 0xCA, 0xBC)),
             new RectangleF(Inset, InfoY, PanelW - Inset * 2, 2 * infoFont.GetHeight(g) + 2), wrap);
     }
 
