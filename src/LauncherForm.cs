@@ -241,12 +241,12 @@ internal class LauncherForm : Form {
         checkAtStart = Choice("Check At Start", "Looks for a newer release when the launcher opens",
             new[] { "Off", "On" }, Game.Bool(s, "checkUpdates", true), 1);
 
-        var build = new Row { Label = "Build", Info = "Lifts and compiles the game from your ISO; takes about 10 minutes", Action = "build" };
+        var buildRow = new Row { Label = "Build", Info = "Lifts and compiles the game from your ISO; takes about 10 minutes", Action = "build" };
         importRow = new Row { Label = "Import Disc", Info = "Choose or drop your Dead or Alive 3, 4 or Xtreme Beach Volleyball ISO to add its music; DOA4 adds the hit voices too", Action = "import" };
         pages = new[] {
             new Page { Name = "GAME", Info = BuildStatus(), Rows = new[] {
                 new Row { Label = "Start Game", Info = "Saves these settings and starts the game", Action = "play" },
-                chooseGame, build
+                chooseGame, buildRow
             }},
             new Page { Name = "VIDEO", Info = "Sets resolution, anti-aliasing, sharpening, ambient occlusion, lighting, screen shape, renderer, VRR and the intro movies",
                 Rows = PageRows(resolution, msaa, smaa, sharpen, ao, lighting, screen, renderer, vrr, intro) },
