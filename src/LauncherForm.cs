@@ -736,16 +736,14 @@ internal class LauncherForm : Form {
         // Only the soundtrack import sets voicesNext. The chained voice import leaves it as
         // FinishBuild cleared it.
         if (!voices) voicesNext = thenVoices ? iso : null;
-        // lines is the same list as buildLines; the callback closes over it.
-        var lines = buildLines;
-        lock (lines) {
-            lines.Clear();
+        lock (buildLines) {
+            buildLines.Clear();
         }
         buildStart = DateTime.Now;
         build = Game.StartPython(voices ? "tools\\import_doa4_voices.py" : "tools\\import_soundtrack.py", "\"" + iso + "\"",
             line => {
-                lock (lines) {
-                    lines.Add(line);
+                lock (buildLines) {
+                    buildLines.Add(line);
                 }
             });
         task = voices ? "voices" : "import";
@@ -805,9 +803,8 @@ internal class LauncherForm : Form {
 
     private void BuildTick() {
         string last;
-        var lines = buildLines;
-        lock (lines) {
-            last = lines.LastOrDefault();
+        lock (buildLines) {
+            last = buildLines.LastOrDefault();
         }
         // Shows the elapsed time and the newest output line. This timer is a Windows Forms timer,
         // so it runs on the UI thread.
@@ -827,9 +824,8 @@ internal class LauncherForm : Form {
         build.Dispose();
         build = null;
         string[] lines;
-        var output = buildLines;
-        lock (output) {
-            lines = output.ToArray();
+        lock (buildLines) {
+            lines = buildLines.ToArray();
         }
         // task goes back to build before a possible chain; StartImport sets it again.
         if (task != "build") {
