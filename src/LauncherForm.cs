@@ -597,7 +597,7 @@ internal class LauncherForm : Form {
                 Arrow(g, cue + 11, 22, -1, 0, dark);
                 Arrow(g, cue + 15, 22, 1, 0, dark);
             } else if (left[i] != null) {
-                float width = right[i] == null ? TabH : TopH;
+                float width = right[i] == null ? 26 : 44;
                 cue -= width;
                 g.FillPath(new SolidBrush(Rgb(0xF2, 0xE3, 0xCF)), Pill(cue, 12, width, 20));
                 g.DrawImage(left[i], cue + 5, 14, 16, 16);
