@@ -555,8 +555,8 @@ internal class LauncherForm : Form {
             smallFont, new SolidBrush(muted), new RectangleF(Side, 0, 500, TopH), near);
         caps = new RectangleF[3];
         float cx = W - Side;
-        // The caps are placed right to left: close (i = 2) at x 878, fullscreen at 850, minimize
-        // at 822. caps[i] keeps each hit box for HitCap.
+        // The caps are placed right to left: close (i = 2) at x 908, fullscreen at 880, minimize
+        // at 852. caps[i] keeps each hit box for HitCap.
         for (int i = 2; i >= 0; i--) {
             cx -= 22;
             if (i < 2) cx -= 6;
